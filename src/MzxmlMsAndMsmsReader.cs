@@ -195,7 +195,7 @@ namespace MzXmlReader
                         }
                         break;
                     case "precursorMz":
-                        currentScanAttributes.PrecursorMz = reader.ReadElementContentAsDouble();
+                        currentScanAttributes.PrecursorMz = XmlConvert.ToDouble(reader.ReadString());
                         break;
                     case "peaks":
                         if (currentScanAttributes.NumberOfPeaks > 0 && IsValidScan())
