@@ -96,17 +96,19 @@ namespace MzXmlReader
         private unsafe void ReadFloatPeaks(float[] intensities, float[] masses, Stream base64Reader)
         {
             var n = 0;
+            var bytesInBuffer = 0;
             int bytesRead;
 
             do
             {
-                bytesRead = base64Reader.Read(buffer, 0, buffer.Length);
+                bytesRead = base64Reader.Read(buffer, bytesInBuffer, buffer.Length - bytesInBuffer);
+                bytesInBuffer += bytesRead;
                 fixed (byte* data = &buffer[0])
                 {
                     var i32 = (int*)data;
                     float* r32 = (float*)data;
 
-                    for (int j = 0; j < bytesRead / 4 && n < masses.Length; j += 2)
+                    for (int j = 0; j + 1 < bytesInBuffer / 4 && n < masses.Length; j += 2)
                     {
                         i32[j] = IPAddress.NetworkToHostOrder(i32[j]);
                         masses[n] = r32[j];
@@ -117,23 +119,28 @@ namespace MzXmlReader
                         n++;
                     }
                 }
+
+                Buffer.BlockCopy(buffer, bytesInBuffer - bytesInBuffer % 8, buffer, 0, bytesInBuffer % 8);
+                bytesInBuffer %= 8;
             } while (bytesRead != 0);
         }
 
         private unsafe void ReadDoublePeaks(float[] intensities, float[] masses, Stream base64Reader)
         {
             int n = 0;
+            var bytesInBuffer = 0;
             int bytesRead;
 
             do
             {
-                bytesRead = base64Reader.Read(buffer, 0, buffer.Length);
+                bytesRead = base64Reader.Read(buffer, bytesInBuffer, buffer.Length - bytesInBuffer);
+                bytesInBuffer += bytesRead;
                 fixed (byte* data = &buffer[0])
                 {
                     long* i64 = (long*)data;
                     double* r64 = (double*)data;
 
-                    for (int j = 0; j < bytesRead / 8 && n < masses.Length; j += 2)
+                    for (int j = 0; j + 1 < bytesInBuffer / 8 && n < masses.Length; j += 2)
                     {
                         i64[j] = IPAddress.NetworkToHostOrder(i64[j]);
                         masses[n] = (float)r64[j];
@@ -144,6 +151,9 @@ namespace MzXmlReader
                         n++;
                     }
                 }
+
+                Buffer.BlockCopy(buffer, bytesInBuffer - bytesInBuffer % 16, buffer, 0, bytesInBuffer % 16);
+                bytesInBuffer %= 16;
             } while (bytesRead != 0);
         }
 
@@ -179,9 +189,10 @@ namespace MzXmlReader
                 switch (reader.Name)
                 {
                     case "dataProcessing":
-                        profiledOrCentroided = CheckCentroidedAttribute(reader.GetAttribute("centroided"), ProfiledOrCentroided.NotFound);
+                        profiledOrCentroided = CheckCentroidedAttribute(reader.GetAttribute("centroided"), profiledOrCentroided);
                         break;
                     case "scan":
+                        currentScanAttributes = new ScanAttributes();
                         currentScanAttributes.Level = (MsLevel)Convert.ToInt32(reader.GetAttribute("msLevel"), CultureInfo.InvariantCulture);
                         currentScanAttributes.ScanType = reader.GetAttribute("scanType");
                         currentScanAttributes.NumberOfPeaks = Convert.ToInt32(reader.GetAttribute("peaksCount"), CultureInfo.InvariantCulture);

@@ -97,6 +97,18 @@ namespace MzXmlReader.Tests
         }
 
         [Fact]
+        public void AScanTakesNothingOfTheScansBeforeIt()
+        {
+            var reader = InlineReader(
+                "<scan num=\"1\" msLevel=\"1\" scanType=\"SIM\" centroided=\"1\" peaksCount=\"1\" retentionTime=\"PT1S\"><peaks precision=\"32\">Q3oAAEDgAAA=</peaks></scan>" +
+                "<scan num=\"2\" msLevel=\"2\" peaksCount=\"2\" retentionTime=\"PT2S\"><precursorMz>445.5</precursorMz><peaks precision=\"32\">QskAAER6AABDSEAAQkgAAA==</peaks></scan>" +
+                "<scan num=\"3\" msLevel=\"1\" peaksCount=\"2\" retentionTime=\"PT3S\"><peaks precision=\"32\">Q3oAAEDgAABDlgAA</peaks></scan>");
+
+            Assert.Equal("2 2 445.5 NotFound Invalid 100.5=1000 200.25=50", Describe(reader.TryNextTrace()));
+            Assert.Equal("3 3 NaN NotFound Invalid 250=7 0=0", Describe(reader.TryNextTrace()));
+        }
+
+        [Fact]
         public void DisposingTheReaderClosesItsStream()
         {
             var stream = new MemoryStream(Encoding.UTF8.GetBytes("<mzXML/>"));
