@@ -23,7 +23,7 @@ namespace MzXmlReader
 
         public ScanAttributes()
         {
-            RetentionTime = new TimeSpan(0);
+            RetentionTime = TimeSpan.Zero;
             Level = MsLevel.Ms;
         }
     }
